@@ -386,7 +386,7 @@ namespace Es.Common.Update
 			fileName = Path.GetFullPath(fileName);
 			oldRoot = Path.GetFullPath(oldRoot);
 
-			if (!oldRoot.EndsWith("\\")) { oldRoot += "\\"; }
+			if (!oldRoot.EndsWith(Path.DirectorySeparatorChar.ToString())) { oldRoot += Path.DirectorySeparatorChar; }
 
 			var path = Path.Combine(newRoot, fileName.Replace(oldRoot, ""));
 			
