@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 // Updater keeps static state: the tests that run it must not run in parallel.
@@ -183,6 +184,19 @@ namespace Es.Common.Tests
 
 			Assert.Equal(culture, Thread.CurrentThread.CurrentUICulture.Name);
 			Assert.Equal(culture, Thread.CurrentThread.CurrentCulture.Name);
+		}
+
+		[Fact]
+		public void LastUpdate_ReadsTheResultForTheRunningExecutableOnce()
+		{
+			var archive = CreateArchive("a.dll");
+			Updater.Update(WriteDetails(archive, "00", x => x.ExecutablePath = Application.ExecutablePath));
+
+			var lastUpdate = UpdateDetails.LastUpdate;
+
+			Assert.Equal("1.0", lastUpdate.OldVersion);
+			Assert.Equal(UpdateResult.Error, lastUpdate.Result);
+			Assert.False(File.Exists(PathManager.GetUpdateResultPath(Application.ExecutablePath)));
 		}
 
 		// Zips a new version of the given files, each holding "new " and its name.
