@@ -57,7 +57,7 @@ namespace Es.Common.Tests
 			var archive = CreateArchive("a.dll", "sub/b.txt", "c.txt", "newsub/d.txt");
 			var directories = Directory.GetDirectories(UpdateLog.Root);
 
-			Updater.Update(WriteDetails(archive, Checksum(archive)));
+			Updater.Update(WriteDetails(archive, Checksum(archive), x => x.Restart = true));
 
 			Assert.Equal("new a.dll", File.ReadAllText(Path.Combine(_app, "a.dll")));
 			Assert.Equal("new sub/b.txt", File.ReadAllText(Path.Combine(_app, "sub", "b.txt")));
@@ -162,7 +162,7 @@ namespace Es.Common.Tests
 			var archive = Path.Combine(_root, "update.zip");
 			new FastZip().CreateZip(archive, binaries, false, @"(Es\.Common\.exe|ICSharpCode\.SharpZipLib\.dll)$");
 			var files = new[] { Path.Combine(_app, "Es.Common.exe"), Path.Combine(_app, "ICSharpCode.SharpZipLib.dll") };
-			var details = WriteDetails(archive, Checksum(archive), x => { x.Files = files; x.Restart = false; });
+			var details = WriteDetails(archive, Checksum(archive), x => x.Files = files);
 
 			using (var process = Process.Start(new ProcessStartInfo("mono", $"\"{files[0]}\" \"{details}\"") { UseShellExecute = false }))
 			{
@@ -221,7 +221,7 @@ namespace Es.Common.Tests
 			}
 		}
 
-		// Writes the details of an update of a.dll and sub/b.txt by the application, whose process has exited.
+		// Writes the details of an update of a.dll and sub/b.txt by the application, whose process has exited, without restart.
 		private string WriteDetails(string archive, string checksum, Action<UpdateDetails> change = null)
 		{
 			var details = new UpdateDetails
@@ -231,7 +231,6 @@ namespace Es.Common.Tests
 				UpdateFilePath = archive,
 				UpdateFileChecksum = checksum,
 				Files = new[] { Path.Combine(_app, "a.dll"), Path.Combine(_app, "sub", "b.txt") },
-				Restart = true,
 				OldVersion = "1.0"
 			};
 			using (var process = Process.Start("true"))
