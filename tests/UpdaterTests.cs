@@ -150,6 +150,22 @@ namespace Es.Common.Tests
 			Assert.Equal(UpdateResult.Error, ReadResult().Result);
 		}
 
+		// sub/b.txt is made immutable, so that its deletion fails after a.dll's.
+		[Fact]
+		public void Update_FailingDeletion_RestoresTheFilesDeletedBefore()
+		{
+			var archive = CreateArchive("a.dll");
+			var undeletable = Path.Combine(_app, "sub", "b.txt");
+			Process.Start("chattr", "+i " + undeletable).WaitForExit();
+			try { Updater.Update(WriteDetails(archive, Checksum(archive))); }
+			finally { Process.Start("chattr", "-i " + undeletable).WaitForExit(); }
+
+			Assert.Contains(string.Format(Localization.UpdaterFileDeletionErrorFormat, Path.Combine("sub", "b.txt")), File.ReadAllText(UpdateLog.MessagesPath));
+			Assert.Contains(Localization.UpdaterBackupRestored, File.ReadAllText(UpdateLog.MessagesPath));
+			Assert.Equal("old a", File.ReadAllText(Path.Combine(_app, "a.dll")));
+			Assert.Equal(UpdateResult.Error, ReadResult().Result);
+		}
+
 		// The update application, run from the application's folder, replaces itself and the zip library it has not loaded yet.
 		[Fact]
 		public void UpdateApplication_InTheApplicationFolder_UpdatesItself()

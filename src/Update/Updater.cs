@@ -338,6 +338,8 @@ namespace Es.Common.Update
 				catch
 				{
 					UpdateLog.LogMessage(string.Format(Localization.UpdaterFileDeletionErrorFormat, ChangeRoot(file, directory, "")));
+					// The files deleted so far are restored from the backup.
+					_deletedFiles = deletedFiles.ToArray();
 					throw;
 				}
 			}
