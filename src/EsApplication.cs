@@ -36,7 +36,7 @@ namespace Es.Common
 		/// </summary>
 		public static void RegisterAssemblyResolve()
 		{
-			var assemblies = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+			var assemblies = new Dictionary<string, Lazy<Assembly>>(StringComparer.OrdinalIgnoreCase);
 			var directory = Path.GetDirectoryName(typeof(EsApplication).Assembly.Location);
 
 			foreach (var file in Directory.GetFiles(directory, "*.dll"))
@@ -47,14 +47,16 @@ namespace Es.Common
 					var e = new AssemblyStreamingEventArgs { Stream = stream };
 					AssemblyStreaming?.Invoke(null, e);
 					e.Stream.CopyTo(memory);
-					assemblies[Path.GetFileNameWithoutExtension(file)] = memory.ToArray();
+					var bytes = memory.ToArray();
+					// Loaded once: every reference to the library gets the same copy.
+					assemblies[Path.GetFileNameWithoutExtension(file)] = new Lazy<Assembly>(() => Assembly.Load(bytes));
 				}
 			}
 
 			AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
 			{
-				byte[] bytes;
-				return assemblies.TryGetValue(new AssemblyName(args.Name).Name, out bytes) ? Assembly.Load(bytes) : null;
+				Lazy<Assembly> assembly;
+				return assemblies.TryGetValue(new AssemblyName(args.Name).Name, out assembly) ? assembly.Value : null;
 			};
 		}
 	}

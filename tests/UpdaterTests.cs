@@ -188,6 +188,20 @@ namespace Es.Common.Tests
 			Assert.Equal(UpdateResult.Success, ReadResult().Result);
 		}
 
+		// The handler the runtime calls for a library it cannot find: libraries that reference the same library get one copy of it.
+		[Fact]
+		public void RegisterAssemblyResolve_ResolvesANameToOneAssembly()
+		{
+			EsApplication.RegisterAssemblyResolve();
+			var resolve = ((Delegate)typeof(AppDomain).GetField("AssemblyResolve", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain))
+				.GetInvocationList().Cast<ResolveEventHandler>().Last(x => x.Method.DeclaringType.DeclaringType == typeof(EsApplication));
+			var name = typeof(FastZip).Assembly.FullName;
+
+			var assembly = resolve(null, new ResolveEventArgs(name));
+			Assert.NotNull(assembly);
+			Assert.Same(assembly, resolve(null, new ResolveEventArgs(name)));
+		}
+
 		[Theory]
 		[InlineData("de-DE", "de-DE")]
 		[InlineData("", OEM.DefaultCulture)]
