@@ -205,7 +205,7 @@ namespace Es.Common.Update
 			_deletedFiles = DeleteFiles(directory, _details.Files);
 
 			UnpackFiles(_details.UpdateFilePath, _updateUnpackDirectory);
-			CopyUpackedFiles(directory);
+			CopyUnpackedFiles(directory);
 
 			UpdateLog.LogMessage(Localization.UpdaterUpdateComplete);
 
@@ -354,7 +354,7 @@ namespace Es.Common.Update
 		}
 
 		// Copies files from the current update directory to the destination.
-		private static void CopyUpackedFiles(string destination)
+		private static void CopyUnpackedFiles(string destination)
 		{
 			UpdateLog.LogMessage(Localization.UpdaterCopyingNewVersion);
 			CopyFiles(Directory.GetFiles(_updateUnpackDirectory, "*", SearchOption.AllDirectories), _updateUnpackDirectory, destination);
