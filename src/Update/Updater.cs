@@ -247,8 +247,6 @@ namespace Es.Common.Update
 
 		private static void Cleanup()
 		{
-			var directory = Path.GetDirectoryName(_details.ExecutablePath);
-
 			try
 			{
 				if (_updateUnpackDirectory != null && Directory.Exists(_updateUnpackDirectory))
